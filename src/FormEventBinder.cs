@@ -262,8 +262,8 @@ namespace MW_340
 
                     if (device.TryGetDeviceInfo(
                         knownDeviceId,
-                        retries: 1,
-                        timeoutMs: 600,
+                        attempts: 1,
+                        responseTimeoutMs: 600,
                         out var detected,
                         out string? detectError))
                     {
@@ -1103,13 +1103,13 @@ namespace MW_340
                         // "1234" alone gives an empty name.
                         if (line.Contains(" - "))
                         {
-                            var p = line.Split(" - ", 2);
+                            var p = line.Split(new[] { " - " }, 2, StringSplitOptions.None);
                             id = p[0].Trim();
                             name = p[1].Trim();
                         }
                         else
                         {
-                            var p = line.Split(' ', 2);
+                            var p = line.Split(new[] { ' ' }, 2);
                             id = p[0].Trim();
                             name = p.Length > 1 ? p[1].Trim() : "";
                         }

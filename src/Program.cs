@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using MW_340.Enums;
 
@@ -9,8 +10,16 @@ namespace MW_340
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            // Must run before the first window is created, or it has no effect.
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        }
+    }
+
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            ApplicationConfiguration.Initialize();
+            Application.Run(new MainForm());
         }
     }
 }

@@ -361,7 +361,7 @@ namespace MW_340.Services
 
             var normalized = command.TrimEnd('\r', '\n');
             if (normalized.Contains('\r') || normalized.Contains('\n') ||
-                !normalized.StartsWith('%') || !normalized.EndsWith(FrameTerminator, StringComparison.Ordinal))
+                !normalized.StartsWith("%", StringComparison.Ordinal) || !normalized.EndsWith(FrameTerminator, StringComparison.Ordinal))
                 throw new ArgumentException("Komut yalnız tek bir protokol çerçevesi olmalı ve '**' ile bitmelidir.", nameof(command));
 
             return normalized;
