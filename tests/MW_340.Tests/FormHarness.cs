@@ -58,6 +58,23 @@ namespace MW_340.Tests
             Assert.Equal(expectedToast, Toast());
         }
 
+        /// <summary>
+        /// Answers the next confirmation box with Yes once it is on screen.
+        /// </summary>
+        public static void ConfirmNext()
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                if (box == null)
+                    return;
+                timer.Dispose();
+                box.DialogResult = DialogResult.Yes;
+            };
+            timer.Start();
+        }
+
         private static void CloseToasts()
         {
             foreach (var toast in Application.OpenForms.OfType<ToastForm>().ToList())
