@@ -24,6 +24,33 @@ namespace MW_340.Tests
             Application.DoEvents();
         }
 
+        public void SelectPort(string port)
+        {
+            var ports = Form.viewGeneral.cmbPorts;
+            if (!ports.Items.Contains(port))
+                ports.Items.Add(port);
+            ports.SelectedItem = port;
+        }
+
+        /// <summary>
+        /// Connects on the port and waits for the toast that ends the attempt.
+        /// </summary>
+        public void Connect(string port, string expectedToast)
+        {
+            var view = Form.viewGeneral;
+            SelectPort(port);
+            Click(view.btnConnectAndFind);
+            PumpUntil(() => view.btnConnectAndFind.Enabled && Toast() != "Cihaz aranıyor..." && Toast() != "Cihaza bağlanılıyor...");
+            Assert.Equal(expectedToast, Toast());
+        }
+
+        public void AddCard(string id, string name = "")
+        {
+            Form.viewUsers.txtUserId.Text = id;
+            Form.viewUsers.txtUserName.Text = name;
+            Click(Form.viewUsers.btnAddUser);
+        }
+
         public static System.Collections.Generic.IEnumerable<Control> Descendants(Control root) =>
             root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
@@ -50,11 +77,11 @@ namespace MW_340.Tests
         /// <summary>
         /// Clicks and waits for the toast that the click shows.
         /// </summary>
-        public static void ClickAndExpect(Control control, string expectedToast, int timeoutMs = 30000)
+        public static void ClickAndExpect(Control control, string expectedToast)
         {
             CloseToasts();
             Click(control);
-            PumpUntil(() => Toast() != null, timeoutMs);
+            PumpUntil(() => Toast() != null);
             Assert.Equal(expectedToast, Toast());
         }
 

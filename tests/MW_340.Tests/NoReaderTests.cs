@@ -9,16 +9,11 @@ namespace MW_340.Tests
         public void ConnectingToAPortWithoutReaderEndsInItsError()
         {
             using var harness = new FormHarness();
-            var view = harness.Form.viewGeneral;
-            view.cmbPorts.Items.Add("/dev/ttyNoReader");
-            view.cmbPorts.SelectedItem = "/dev/ttyNoReader";
 
-            FormHarness.Click(view.btnConnectAndFind);
-            FormHarness.PumpUntil(() => view.btnConnectAndFind.Enabled);
+            harness.Connect("/dev/ttyNoReader", "Cihaza bağlanılamadı. COM portu, bağlantı ayarları ve cihaz beslemesini kontrol edin.");
 
-            Assert.Equal("Cihaza bağlanılamadı. COM portu, bağlantı ayarları ve cihaz beslemesini kontrol edin.", FormHarness.Toast());
             Assert.False(harness.Form.DeviceService.IsPortOpen);
-            Assert.False(view.btnDisconnect.Visible);
+            Assert.False(harness.Form.viewGeneral.btnDisconnect.Visible);
         }
 
         [Fact]

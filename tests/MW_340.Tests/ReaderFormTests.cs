@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using MW_340.Views;
 
 namespace MW_340.Tests
 {
@@ -11,17 +10,6 @@ namespace MW_340.Tests
     public class ReaderFormTests
     {
         private const string Connected = "Cihaza başarıyla bağlanıldı: {0}, SDK seri profiliyle.";
-
-        private static void Connect(FormHarness harness, string port, string expectedToast)
-        {
-            var view = harness.Form.viewGeneral;
-            if (!view.cmbPorts.Items.Contains(port))
-                view.cmbPorts.Items.Add(port);
-            view.cmbPorts.SelectedItem = port;
-            FormHarness.Click(view.btnConnectAndFind);
-            FormHarness.PumpUntil(() => view.btnConnectAndFind.Enabled && FormHarness.Toast() != "Cihaz aranıyor..." && FormHarness.Toast() != "Cihaza bağlanılıyor...");
-            Assert.Equal(expectedToast, FormHarness.Toast());
-        }
 
         private static string Status(FormHarness harness) =>
             FormHarness.Descendants(harness.Form).OfType<Label>().Single(l => l.Text.StartsWith("●")).Text;
@@ -35,7 +23,7 @@ namespace MW_340.Tests
             var view = harness.Form.viewGeneral;
             Assert.Contains(port, view.cmbPorts.Items.Cast<string>());
 
-            Connect(harness, port!, string.Format(Connected, "MW340"));
+            harness.Connect(port!, string.Format(Connected, "MW340"));
 
             Assert.Equal($"● Bağlı: {port} · IXTADOR-340 · 38400", Status(harness));
             Assert.Equal(("001", "001", "V1.0"), (view.txtDeviceId.Text, view.txtNewDeviceId.Text, view.txtVersion.Text));
@@ -54,7 +42,7 @@ namespace MW_340.Tests
             using var harness = new FormHarness();
             harness.Form.viewGeneral.rbMW8840.Checked = true;
 
-            Connect(harness, reader.Port, string.Format(Connected, "MW8840"));
+            harness.Connect(reader.Port, string.Format(Connected, "MW8840"));
 
             Assert.Equal($"● Bağlı: {reader.Port} · IXTADOR-8840 · 19200", Status(harness));
             Assert.Equal("19200", harness.Form.viewGeneral.cmbBaudRate.SelectedItem);
@@ -66,8 +54,7 @@ namespace MW_340.Tests
             using var reader = new ReaderLine("--legacy --id 200");
             using var harness = new FormHarness();
             var view = harness.Form.viewGeneral;
-            view.cmbPorts.Items.Add(reader.Port);
-            view.cmbPorts.SelectedItem = reader.Port;
+            harness.SelectPort(reader.Port);
 
             FormHarness.Click(view.btnConnectAndFind);
             Assert.True(view.btnCancelConnection.Visible);
@@ -89,7 +76,7 @@ namespace MW_340.Tests
             var view = harness.Form.viewGeneral;
             view.rbWiegand34.Checked = true;
 
-            Connect(harness, reader.Port, string.Format(Connected, "MW340"));
+            harness.Connect(reader.Port, string.Format(Connected, "MW340"));
 
             Assert.Equal("Sürüm bilgisi alınamadı", view.txtVersion.Text);
             Assert.False(view.pnlSound.Visible);
@@ -103,7 +90,7 @@ namespace MW_340.Tests
             using var reader = new ReaderLine();
             using var harness = new FormHarness();
             var view = harness.Form.viewGeneral;
-            Connect(harness, reader.Port, string.Format(Connected, "MW340"));
+            harness.Connect(reader.Port, string.Format(Connected, "MW340"));
 
             FormHarness.ClickAndExpect(view.btnGetSettings, "Ayarlar alındı.");
             Assert.Equal(("3", "0"), (view.txtRelayTime.Text, view.txtMasterCard.Text));
@@ -129,14 +116,10 @@ namespace MW_340.Tests
         {
             using var reader = new ReaderLine();
             using var harness = new FormHarness();
-            Connect(harness, reader.Port, string.Format(Connected, "MW340"));
-            UsersView users = harness.Form.viewUsers;
-            foreach (var (id, name) in new[] { ("305419896", "Ali Veli"), ("255", "") })
-            {
-                users.txtUserId.Text = id;
-                users.txtUserName.Text = name;
-                FormHarness.Click(users.btnAddUser);
-            }
+            harness.Connect(reader.Port, string.Format(Connected, "MW340"));
+            var users = harness.Form.viewUsers;
+            harness.AddCard("305419896", "Ali Veli");
+            harness.AddCard("255");
             FormHarness.ClickAndExpect(users.btnFileExport, "Liste kaydedildi.\n(C:/Program Files/RalsaLor MW-340/Kart Listesi)");
 
             FormHarness.ConfirmNext();

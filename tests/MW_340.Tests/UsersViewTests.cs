@@ -3,19 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using MW_340.Services;
-using MW_340.Views;
 
 namespace MW_340.Tests
 {
     public class UsersViewTests
     {
-        private static void Add(UsersView view, string id, string name = "")
-        {
-            view.txtUserId.Text = id;
-            view.txtUserName.Text = name;
-            FormHarness.Click(view.btnAddUser);
-        }
-
         [Fact]
         public void AddingCardsWarnsOfEmptyNonDigitAndRepeatedIds()
         {
@@ -27,7 +19,7 @@ namespace MW_340.Tests
             view.txtUserId.Text = "12a4";
             FormHarness.ClickAndExpect(view.btnAddUser, "ID sadece rakamlardan oluşmalıdır.");
 
-            Add(view, "1234", "Ayşe");
+            harness.AddCard("1234", "Ayşe");
             Assert.Equal(new[] { "1234 - Ayşe" }, view.lstUsers.Items.Cast<string>());
             Assert.Equal("", view.txtUserId.Text);
 
@@ -45,9 +37,9 @@ namespace MW_340.Tests
             using var harness = new FormHarness();
             var view = harness.Form.viewUsers;
             FormHarness.Click(FormHarness.Descendants(harness.Form).OfType<Button>().Single(b => b.Text.Trim() == "Kullanıcı Ayarları"));
-            Add(view, "1");
-            Add(view, "2", "İkinci");
-            Add(view, "3");
+            harness.AddCard("1");
+            harness.AddCard("2", "İkinci");
+            harness.AddCard("3");
 
             FormHarness.ClickAndExpect(view.btnDelUser, "Silinecek kullanıcı seçilmedi.");
             var mouseDown = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!;
@@ -70,8 +62,8 @@ namespace MW_340.Tests
             var saved = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Kart Listesi.txt");
             File.Delete(saved);
             Assert.Empty(new UserFileService().LoadLocal());
-            Add(view, "305419896", "Ali Veli");
-            Add(view, "255");
+            harness.AddCard("305419896", "Ali Veli");
+            harness.AddCard("255");
 
             FormHarness.ClickAndExpect(view.btnFileExport, "Liste kaydedildi.\n(C:/Program Files/RalsaLor MW-340/Kart Listesi)");
 
