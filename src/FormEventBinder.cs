@@ -134,12 +134,13 @@ namespace MW_340
                 // ------------------------------------------------------
                 // ASYNCHRONOUS CONNECTION
                 // ------------------------------------------------------
+                string knownDeviceId = connView.txtDeviceId.Text;
                 var connectionResult = await Task.Run(() =>
                     TryConnectWithCompatibilityProfiles(
                         port,
                         baud,
                         device.Parity,
-                        connView.txtDeviceId.Text,
+                        knownDeviceId,
                         connView.rbAutoModel.Checked,
                         connView.cancellationTokenSource.Token
                     )
@@ -164,14 +165,15 @@ namespace MW_340
 
                 var (detectedModel, detectedId, detectedVersion) = connectionResult.Connection.Info;
 
-                // The combos are set to the profile that actually answered, so a later manual
-                // connect starts from it.
-                connView.cmbBaudRate.SelectedItem = connectionResult.Connection.BaudRate.ToString();
-                connView.cmbParity.SelectedItem = ToParityCaption(connectionResult.Connection.Parity);
-
                 // Checking a model radio clears auto mode, so a later Connect uses only the baud
                 // in the combo instead of sweeping all three.
                 SelectModelRadio(detectedModel);
+
+                // The combos are set to the profile that actually answered, so a later manual
+                // connect starts from it. This comes after the radio, whose change puts the
+                // model's default baud in the combo.
+                connView.cmbBaudRate.SelectedItem = connectionResult.Connection.BaudRate.ToString();
+                connView.cmbParity.SelectedItem = ToParityCaption(connectionResult.Connection.Parity);
                 connView.txtDeviceId.Text = detectedId;
                 connView.txtNewDeviceId.Text = detectedId;
                 connView.txtVersion.Text = detectedVersion;
@@ -412,9 +414,10 @@ namespace MW_340
                 return;
             }
 
+            string devId = connView.txtDeviceId.Text;
             var result = await Task.Run(() =>
             {
-                bool ok = device.TryGetSettings(connView.txtDeviceId.Text, out DeviceSettings? settings, out string? error);
+                bool ok = device.TryGetSettings(devId, out DeviceSettings? settings, out string? error);
                 return (ok, settings, error);
             });
 
@@ -608,7 +611,8 @@ namespace MW_340
         {
             try
             {
-                bool ok = await Task.Run(() => device.TriggerRelay(connView.txtDeviceId.Text));
+                string devId = connView.txtDeviceId.Text;
+                bool ok = await Task.Run(() => device.TriggerRelay(devId));
 
                 if (ok)
                 {
@@ -628,7 +632,8 @@ namespace MW_340
         {
             try
             {
-                bool ok = await Task.Run(() => device.Mute(connView.txtDeviceId.Text));
+                string devId = connView.txtDeviceId.Text;
+                bool ok = await Task.Run(() => device.Mute(devId));
 
                 if (ok)
                 {
@@ -648,7 +653,8 @@ namespace MW_340
         {
             try
             {
-                bool ok = await Task.Run(() => device.Unmute(connView.txtDeviceId.Text));
+                string devId = connView.txtDeviceId.Text;
+                bool ok = await Task.Run(() => device.Unmute(devId));
 
                 if (ok)
                 {
@@ -910,7 +916,7 @@ namespace MW_340
 
                 // The device is wiped first and the list then written from scratch. If the wipe
                 // fails, nothing is sent and the device keeps its cards.
-                bool deleteDone = await Task.Run(() => device.DeleteAllUsers(connView.txtDeviceId.Text));
+                bool deleteDone = await Task.Run(() => device.DeleteAllUsers(devId));
 
                 if (!deleteDone)
                 {
@@ -1011,9 +1017,10 @@ namespace MW_340
                 usersView.lblStatus.Visible = true;
                 usersView.lblStatus.Text = "Cihazdaki tüm kullanıcılar siliniyor...";
 
-                bool done = await Task.Run(() => device.DeleteAllUsers(connView.txtDeviceId.Text));
+                string devId = connView.txtDeviceId.Text;
+                bool done = await Task.Run(() => device.DeleteAllUsers(devId));
 
-                usersView.lblStatus.Text = "Cihazdaki tüm kullanıcılar silindi";
+                usersView.lblStatus.Text = done ? "Cihazdaki tüm kullanıcılar silindi" : "Cihazdaki kullanıcılar silinemedi";
 
                 usersView.progressBar.Style = ProgressBarStyle.Blocks;
                 usersView.progressBar.MarqueeAnimationSpeed = 0;
@@ -1051,7 +1058,7 @@ namespace MW_340
         {
             try
             {
-                var ofd = new OpenFileDialog
+                using var ofd = new OpenFileDialog
                 {
                     Filter = "Desteklenen Dosyalar|*.txt;*.xlsx"
                 };
@@ -1154,7 +1161,8 @@ namespace MW_340
             {
                 // The combo's item order is the mode number sent, so the first item sends "0".
                 int mode = toolsView.cmbDeviceMode.SelectedIndex;
-                bool ok = await Task.Run(() => device.SetDeviceMode(connView.txtDeviceId.Text, mode.ToString()));
+                string devId = connView.txtDeviceId.Text;
+                bool ok = await Task.Run(() => device.SetDeviceMode(devId, mode.ToString()));
 
                 if (ok)
                 {
@@ -1176,7 +1184,8 @@ namespace MW_340
             {
                 // Antenna numbers start at one on the device, so the first item sends "1".
                 int index = toolsView.cmbAntenna.SelectedIndex + 1;
-                bool ok = await Task.Run(() => device.SetAntenna(connView.txtDeviceId.Text, index.ToString()));
+                string devId = connView.txtDeviceId.Text;
+                bool ok = await Task.Run(() => device.SetAntenna(devId, index.ToString()));
 
                 if (ok)
                 {
@@ -1196,7 +1205,8 @@ namespace MW_340
         {
             try
             {
-                bool ok = await Task.Run(() => device.MuteAntenna(connView.txtDeviceId.Text));
+                string devId = connView.txtDeviceId.Text;
+                bool ok = await Task.Run(() => device.MuteAntenna(devId));
 
                 if (ok)
                 {
@@ -1216,7 +1226,8 @@ namespace MW_340
         {
             try
             {
-                bool ok = await Task.Run(() => device.UnmuteAntenna(connView.txtDeviceId.Text));
+                string devId = connView.txtDeviceId.Text;
+                bool ok = await Task.Run(() => device.UnmuteAntenna(devId));
 
                 if (ok)
                 {

@@ -2,7 +2,7 @@
 # Stand-in serial line with a stand-in card reader on it (the reader is a device these machines
 # lack); not part of the program. Runs a command with the line attached:
 #
-#   stubs/reader-line.sh [--id N] [--model 0-3] [--legacy] [--] command [args...]
+#   stubs/reader-line.sh [--id N] [--model 0-3] [--legacy] [--echo] [--] command [args...]
 #
 # socat makes a pseudo-terminal, links it as $READER_PORT (default /dev/ttyUSB0, a name that Mono's
 # SerialPort.GetPortNames lists) and runs ReaderStub, with the options given, on its far end. The
@@ -17,7 +17,7 @@ library=$here/bin/modem-lines.so
 options=()
 while [ $# -gt 0 ]; do
     case "$1" in
-        --legacy) options+=("$1"); shift ;;
+        --legacy|--echo) options+=("$1"); shift ;;
         --id|--model) options+=("$1" "$2"); shift 2 ;;
         --) shift; break ;;
         *) break ;;

@@ -198,7 +198,7 @@ namespace MW_340.Services
                         port.DiscardInBuffer();
                         port.DiscardOutBuffer();
                         port.Write(normalizedCommand + CommandTerminator);
-                        return ReadResponseFrame(port, responseCode, responseTimeoutMs);
+                        return ReadResponseFrame(port, normalizedCommand, responseCode, responseTimeoutMs);
                     }
                     catch (Exception ex) when (ex is TimeoutException or InvalidOperationException or System.IO.IOException)
                     {
@@ -383,9 +383,9 @@ namespace MW_340.Services
         /// <summary>
         /// Polls every 10 ms until a frame from its prefix through the next "**" has arrived. The
         /// timeout counts from the call, not from the last byte, and text before the prefix is
-        /// ignored.
+        /// ignored. So is an echo of the command itself, which arrives before the reply.
         /// </summary>
-        private static string ReadResponseFrame(SerialPort port, string responseCode, int responseTimeoutMs)
+        private static string ReadResponseFrame(SerialPort port, string command, string responseCode, int responseTimeoutMs)
         {
             var buffer = new System.Text.StringBuilder();
             var stopwatch = Stopwatch.StartNew();
@@ -396,7 +396,7 @@ namespace MW_340.Services
                 if (!string.IsNullOrEmpty(chunk))
                 {
                     buffer.Append(chunk);
-                    var text = buffer.ToString();
+                    var text = buffer.ToString().Replace(command, string.Empty);
                     var start = FindFrameStart(text, responseCode);
                     if (start >= 0)
                     {
@@ -413,8 +413,8 @@ namespace MW_340.Services
         }
 
         /// <summary>
-        /// Both the device reply "$XX" and an echo "%XX" count as a frame start. The earlier of the
-        /// two wins.
+        /// Both the device reply "$XX" and a "%XX" frame count as a frame start. The earlier of the
+        /// two wins. An exact echo of the command has already been taken out.
         /// </summary>
         private static int FindFrameStart(string value, string responseCode)
         {
@@ -630,6 +630,10 @@ namespace MW_340.Services
                     // pending and goes back into the buffer.
                     while (TryExtractUserListFrame(ref pending, out var frame))
                     {
+                        // An echo of the command is not a card record.
+                        if (frame == command)
+                            continue;
+
                         if (frame.StartsWith("$UF", StringComparison.Ordinal) ||
                             frame.StartsWith("%UF", StringComparison.Ordinal))
                         {

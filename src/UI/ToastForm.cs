@@ -183,6 +183,13 @@ namespace MW_340.UI
                 this.components.Dispose();
             }
             base.Dispose(disposing);
+
+            // The two fonts were made for this toast alone, and a label does not dispose its font.
+            if (disposing)
+            {
+                lblIcon.Font.Dispose();
+                lblMessage.Font.Dispose();
+            }
         }
 
         private void InitializeComponent()

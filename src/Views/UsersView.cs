@@ -190,7 +190,10 @@ namespace MW_340.Views
             // removal.
             string sequenceStr = (e.Index + 1).ToString();
             Rectangle seqRect = new Rectangle(e.Bounds.X, e.Bounds.Y, sequenceWidth, e.Bounds.Height);
-            TextRenderer.DrawText(e.Graphics, sequenceStr, new Font("Segoe UI", 10F, FontStyle.Regular), seqRect, ThemeManager.TextColorSecondary, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.LeftAndRightPadding);
+            using (Font seqFont = new Font("Segoe UI", 10F, FontStyle.Regular))
+            {
+                TextRenderer.DrawText(e.Graphics, sequenceStr, seqFont, seqRect, ThemeManager.TextColorSecondary, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.LeftAndRightPadding);
+            }
 
             // Draw Checkbox
             string item = lstUsers.Items[e.Index].ToString();
@@ -210,7 +213,10 @@ namespace MW_340.Views
             // box on top of it.
             if (isChecked)
             {
-                e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(52, 152, 219)), checkRect);
+                using (SolidBrush checkBrush = new SolidBrush(Color.FromArgb(52, 152, 219)))
+                {
+                    e.Graphics.FillRectangle(checkBrush, checkRect);
+                }
                 e.Graphics.DrawImage(MW_340.Properties.Resources.success, checkRect);
             }
 

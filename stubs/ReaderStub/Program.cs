@@ -4,7 +4,8 @@
 // memory. stubs/reader-line.sh puts it on the far end of a pseudo-terminal.
 //
 // Options: --id N (device ID, default 1), --model 0-3 (model digit, default 0), --legacy (a reader
-// of the older layout: no %DVV/%DVC answers, 28-character %US reply, %DS without Wiegand).
+// of the older layout: no %DVV/%DVC answers, 28-character %US reply, %DS without Wiegand), --echo
+// (each command frame is sent back before its reply, as some readers and adapters do).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,6 +19,7 @@ namespace ReaderStub
         private static int Main(string[] args)
         {
             var reader = new Reader();
+            var echo = false;
             for (var i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -32,8 +34,11 @@ namespace ReaderStub
                     case "--legacy":
                         reader.Legacy = true;
                         break;
+                    case "--echo":
+                        echo = true;
+                        break;
                     default:
-                        Console.Error.WriteLine("usage: ReaderStub [--id 0-255] [--model 0-3] [--legacy]");
+                        Console.Error.WriteLine("usage: ReaderStub [--id 0-255] [--model 0-3] [--legacy] [--echo]");
                         return 2;
                 }
             }
@@ -50,9 +55,10 @@ namespace ReaderStub
                     continue;
                 }
 
-                var reply = reader.Answer(frame.ToString().Trim());
+                var command = frame.ToString().Trim();
                 frame.Clear();
-                if (reply == null)
+                var reply = (echo && command.Length > 0 ? command + "\r" : "") + reader.Answer(command);
+                if (reply.Length == 0)
                     continue;
                 var bytes = Encoding.ASCII.GetBytes(reply);
                 output.Write(bytes, 0, bytes.Length);

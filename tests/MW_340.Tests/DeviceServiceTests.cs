@@ -58,6 +58,24 @@ namespace MW_340.Tests
         }
 
         [Fact]
+        public void ReaderThatEchoesEachCommandIsAnsweredByItsReply()
+        {
+            using var reader = new ReaderLine("--echo");
+            var device = reader.Open();
+
+            Assert.True(device.TryGetDeviceInfo(null, 1, 600, out var info, out var error), error);
+            Assert.Equal((DeviceModel.MW340, "001", "V1.0"), info);
+            Assert.True(device.TryGetSettings("001", out _, out error), error);
+            Assert.True(device.TriggerRelay("001"), device.LastError);
+            Assert.True(device.TrySendUserList("001", new List<string> { "255" }, (_, _) => { }, out var failed, out error), error);
+            Assert.Empty(failed!);
+            Assert.True(device.TryReadUserList("001", null, out var cards, out var complete, out error), error);
+            Assert.Equal(new[] { "255" }, cards);
+            Assert.True(complete);
+            Assert.True(device.DeleteAllUsers("001"), device.LastError);
+        }
+
+        [Fact]
         public void CommandToAnotherIdGetsNoReplyAndEndsInTheError()
         {
             using var reader = new ReaderLine();

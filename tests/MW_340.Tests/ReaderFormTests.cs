@@ -49,6 +49,18 @@ namespace MW_340.Tests
         }
 
         [Fact]
+        public void AutoConnectKeepsTheBaudThatAnsweredWhenTheModelsDefaultDiffers()
+        {
+            using var reader = new ReaderLine("--model 2");
+            using var harness = new FormHarness();
+
+            harness.Connect(reader.Port, string.Format(Connected, "MW8840"));
+
+            Assert.True(harness.Form.viewGeneral.rbMW8840.Checked);
+            Assert.Equal("38400", harness.Form.viewGeneral.cmbBaudRate.SelectedItem);
+        }
+
+        [Fact]
         public void CancelStopsAConnectThatGetsNoAnswer()
         {
             using var reader = new ReaderLine("--legacy --id 200");
