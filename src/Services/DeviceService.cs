@@ -300,13 +300,13 @@ namespace MW_340.Services
             if (!response.StartsWith("$US", StringComparison.Ordinal) || response.Length < 28)
                 throw new InvalidOperationException("Cihazdan gelen ayar cevabı beklenen biçimde değil.");
 
-            var model = response.Substring(3, 3);
-            var model2 = response.Length >= 33 && response[30] is >= '0' and <= '3'
+            var deviceId = response.Substring(3, 3);
+            var model = response.Length >= 33 && response[30] is >= '0' and <= '3'
                 ? ParseDeviceModel(response[30])
                 : _model;
-            _model = model2;
+            _model = model;
             _protocolVariant = response.Length >= 33 ? ProtocolVariant.Current : ProtocolVariant.Legacy;
-            return (model2, model, "Sürüm bilgisi alınamadı");
+            return (model, deviceId, "Sürüm bilgisi alınamadı");
         }
 
         /// <summary>
@@ -320,8 +320,8 @@ namespace MW_340.Services
                 throw new InvalidOperationException("Cihazdan geçerli bir tespit cevabı alınamadı.");
 
             // True when the ID digits are not a number or lie outside 0-255.
-            var parsedId = int.TryParse(response.Substring(4, 3), out var rawId) == false || rawId is < 0 or > 255;
-            if (parsedId)
+            var invalidId = int.TryParse(response.Substring(4, 3), out var rawId) == false || rawId is < 0 or > 255;
+            if (invalidId)
                 throw new InvalidOperationException("Cihaz tespit cevabındaki cihaz ID'si geçersiz.");
 
             var model = ParseDeviceModel(response[7]);
@@ -523,12 +523,12 @@ namespace MW_340.Services
 
                 // MasterCard is a decimal string turned into 8 hex digits, so "65535" gives
                 // "0000FFFF". A non-numeric value throws and ends in the catch.
-                var totalCardHex = long.Parse(s.MasterCard).ToString("X8").PadLeft(8, '0');
+                var masterCardHex = long.Parse(s.MasterCard).ToString("X8").PadLeft(8, '0');
                 // The layout follows the last detected variant, so detection or a settings read
                 // must run first. The Legacy frame omits the trailing Wiegand block.
                 var command = _protocolVariant == ProtocolVariant.Legacy
-                    ? $"%DS{s.DeviceId}{s.RelayTime:00}0{s.NewDeviceId}0{s.Mode}{totalCardHex}**"
-                    : $"%DS{s.DeviceId}{s.RelayTime:00}0{s.NewDeviceId}0{s.Mode}{totalCardHex}0{s.Wiegand}00**";
+                    ? $"%DS{s.DeviceId}{s.RelayTime:00}0{s.NewDeviceId}0{s.Mode}{masterCardHex}**"
+                    : $"%DS{s.DeviceId}{s.RelayTime:00}0{s.NewDeviceId}0{s.Mode}{masterCardHex}0{s.Wiegand}00**";
                 var response = SendWithRetry(command);
 
                 // Accepted only if the reply starts with "$DS" or "%DS" and contains an 'O'
