@@ -37,7 +37,7 @@ namespace MW_340
         private FormEventBinder binder;
 
 
-        public MW_340.Services.DeviceService DeviceService { get; set; }
+        public DeviceService DeviceService { get; set; }
 
         /// <summary>
         /// Ana uygulama penceresini başlatır ve menü bindinglerini yapar.

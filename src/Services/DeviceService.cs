@@ -33,7 +33,7 @@ namespace MW_340.Services
         private readonly object _portLock = new();
         private SerialPort? _port;
         private ProtocolVariant _protocolVariant = ProtocolVariant.Unknown;
-        private MW_340.Enums.DeviceModel _model;
+        private DeviceModel _model;
         /// <summary>
         /// Sent after each frame. The frame itself must already end with FrameTerminator.
         /// </summary>
@@ -48,7 +48,7 @@ namespace MW_340.Services
         public Parity Parity { get; set; } = Parity.None;
         public bool UseUsb { get; set; }
 
-        public DeviceService(MW_340.Enums.DeviceModel model)
+        public DeviceService(DeviceModel model)
         {
             _model = model;
         }
@@ -224,7 +224,7 @@ namespace MW_340.Services
         /// answers sets _model and _protocolVariant. If all three time out or are malformed, one
         /// error carries all three causes; other exception types pass through.
         /// </summary>
-        private (MW_340.Enums.DeviceModel Model, string DeviceId, string Version) GetDeviceInfo(
+        private (DeviceModel Model, string DeviceId, string Version) GetDeviceInfo(
             string? knownDeviceId = null,
             int attempts = 3,
             int responseTimeoutMs = DefaultResponseTimeoutMs)
@@ -266,7 +266,7 @@ namespace MW_340.Services
             string? knownDeviceId,
             int attempts,
             int responseTimeoutMs,
-            out (MW_340.Enums.DeviceModel Model, string DeviceId, string Version) info,
+            out (DeviceModel Model, string DeviceId, string Version) info,
             out string error)
         {
             try
@@ -285,7 +285,7 @@ namespace MW_340.Services
             }
         }
 
-        private (MW_340.Enums.DeviceModel Model, string DeviceId, string Version) GetLegacyDeviceInfo(
+        private (DeviceModel Model, string DeviceId, string Version) GetLegacyDeviceInfo(
             string? knownDeviceId,
             int attempts,
             int responseTimeoutMs)
@@ -313,7 +313,7 @@ namespace MW_340.Services
         /// Layout is prefix, three ID digits, model digit, then the version up to the trailing
         /// "**". For example, "$DVV0011V2.3**" gives ID "001", MW341 and "V2.3".
         /// </summary>
-        private static (MW_340.Enums.DeviceModel Model, string DeviceId, string Version) ParseDeviceInfo(string response, bool hasVersion)
+        private static (DeviceModel Model, string DeviceId, string Version) ParseDeviceInfo(string response, bool hasVersion)
         {
             var expectedPrefix = hasVersion ? "$DVV" : "$DVC";
             if (!response.StartsWith(expectedPrefix, StringComparison.Ordinal) || response.Length < 9)
@@ -332,12 +332,12 @@ namespace MW_340.Services
             return (model, rawId.ToString("D3"), string.IsNullOrWhiteSpace(version) ? "Sürüm bilgisi boş" : version);
         }
 
-        private static MW_340.Enums.DeviceModel ParseDeviceModel(char value) => value switch
+        private static DeviceModel ParseDeviceModel(char value) => value switch
         {
-            '0' => MW_340.Enums.DeviceModel.MW340,
-            '1' => MW_340.Enums.DeviceModel.MW341,
-            '2' => MW_340.Enums.DeviceModel.MW8840,
-            '3' => MW_340.Enums.DeviceModel.MW8040,
+            '0' => DeviceModel.MW340,
+            '1' => DeviceModel.MW341,
+            '2' => DeviceModel.MW8840,
+            '3' => DeviceModel.MW8040,
             _ => throw new InvalidOperationException($"Cihaz tespit cevabındaki model kodu geçersiz: '{value}'.")
         };
 
