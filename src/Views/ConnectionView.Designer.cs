@@ -252,7 +252,7 @@ namespace MW_340.Views
             tblConn.Controls.Add(pnlParity, 2, 0);
             flowLeft.Controls.Add(tblConn);
 
-            FlowLayoutPanel wifiPanel = new FlowLayoutPanel
+            FlowLayoutPanel usbPanel = new FlowLayoutPanel
             {
                 Width = 380,
                 Height = 30,
@@ -299,9 +299,9 @@ namespace MW_340.Views
                     cmbBaudRate.Enabled = true;
                 }
             };
-            wifiPanel.Controls.Add(chkUsb9600);
-            wifiPanel.Controls.Add(chkUsb38400);
-            flowLeft.Controls.Add(wifiPanel);
+            usbPanel.Controls.Add(chkUsb9600);
+            usbPanel.Controls.Add(chkUsb38400);
+            flowLeft.Controls.Add(usbPanel);
 
             // --- SOL: Cihaz Parametreleri ---
             flowLeft.Controls.Add(CreateDivider());
