@@ -43,7 +43,7 @@ namespace MW_340
             // Default: MW340, actual model will be detected later
             device = new DeviceService(DeviceModel.MW340);
 
-            // ⭐ Share the same DeviceService instance with the MainForm
+            // Share the same DeviceService instance with the MainForm
             form.DeviceService = device;
 
             BindEvents();
@@ -938,9 +938,6 @@ namespace MW_340
                 // ----------------------------------------------------
                 // 2) ŞİMDİ LİSTEDEKİ KARTLARI GÖNDER
                 // ----------------------------------------------------
-                int totalCards = cards.Count;
-                int index = 0;
-
                 var result = await Task.Run(() =>
                 {
                     bool ok = device.TrySendUserList(
@@ -948,7 +945,6 @@ namespace MW_340
                         cards,
                         (percent, id) =>
                         {
-                            index++;
                             form.Invoke(() =>
                             {
                                 // percent comes from the device service and goes straight into
